@@ -53,19 +53,19 @@ namespace welvaRa
         sap.Acro6Layers = true;
         sap.Render = iTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.NameAndDescription;
 
-        PdfSignature isg = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+        PdfSignature isg = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
 
         isg.Date = new PdfDate(sap.SignDate);
-        isg.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+        isg.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
         if (sap.Reason != null)
             isg.Reason = sap.Reason;
         if (sap.Location != null)
             isg.Location = sap.Location;
         sap.CryptoDictionary = isg;
         int csize = 4000;
-        Hashtable th = new Hashtable();
+        System.util.NullValueDictionary<PdfName, int> th = new System.util.NullValueDictionary<PdfName, int>();
 
-        th[PdfName.CONTENTS] = new int?(csize * 2 + 2);
+        th[PdfName.Contents] = csize * 2 + 2;
         sap.PreClose(th);
 
         SHA1CryptoServiceProvider s = new SHA1CryptoServiceProvider();
@@ -87,7 +87,7 @@ namespace welvaRa
 
         Array.Copy(pk, 0, outc, 0, pk.Length);
 
-        dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+        dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
         sap.Close(dic2);
 
         retArray = System.IO.File.ReadAllBytes(fx);
@@ -134,19 +134,19 @@ namespace welvaRa
             sap.Reason = texto;
             sap.Acro6Layers = true;
             PdfSignature dic = new PdfSignature(
-                PdfName.ADOBE_PPKLITE,
-                PdfName.ADBE_PKCS7_DETACHED);
+                PdfName.AdobePpklite,
+                PdfName.AdbePkcs7Detached);
 
             dic.Date = new PdfDate(sap.SignDate);
-            dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+            dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
             if (sap.Reason != null)
                 dic.Reason = sap.Reason;
             if (sap.Location != null)
                 dic.Location = sap.Location;
             sap.CryptoDictionary = dic;
             int csize = 4000;
-            Hashtable tdic = new Hashtable();
-            tdic[PdfName.CONTENTS] = new int?(csize * 2 + 2);
+            System.util.NullValueDictionary<PdfName, int> tdic = new System.util.NullValueDictionary<PdfName, int>();
+            tdic[PdfName.Contents] = csize * 2 + 2;
             sap.PreClose(tdic);
 
             System.IO.Stream s = sap.RangeStream;
@@ -163,7 +163,7 @@ namespace welvaRa
             PdfDictionary dic2 = new PdfDictionary();
             Array.Copy(pk, 0, outc, 0, pk.Length);
 
-            dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+            dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
 
             sap.Close(dic2);
             sap = null;
