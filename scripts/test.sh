@@ -1,9 +1,8 @@
 #!/bin/bash
-# Builds both parts and runs the tests under Mono, installing what is missing.
+# Builds both parts and runs the tests under Mono, with the services of scripts/start.sh, which
+# installs what is missing. Stops those services when the tests end.
 set -e
 cd "$(dirname "$0")/.."
-if ! command -v mono >/dev/null; then
-    apt-get update -qq
-    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete
-fi
+trap 'bash scripts/stop.sh' EXIT
+bash scripts/start.sh
 dotnet test Security.sln

@@ -1,0 +1,10 @@
+#!/bin/bash
+# Stops what scripts/start.sh started.
+cd "$(dirname "$0")/.."
+RUN=$PWD/.run
+[ -f $RUN/mariadb.pid ] && kill $(cat $RUN/mariadb.pid) 2>/dev/null
+for i in $(seq 60); do
+    [ -f $RUN/mariadb.pid ] || break
+    sleep 0.5
+done
+true
