@@ -13,6 +13,7 @@ namespace Security.Tests
     {
         public DatabaseTests()
         {
+            System.IO.File.Delete(ConfigurationManager.AppSettings["LogFile"]);
             Database.DbSqlExecuteNonQuery("CREATE TABLE IF NOT EXISTS items (id INT PRIMARY KEY, name VARCHAR(50), made DATETIME NULL)");
             Database.DbSqlExecuteNonQuery("DELETE FROM items");
         }
@@ -125,19 +126,15 @@ namespace Security.Tests
             Assert.Equal("begin DELETE FROM t WHERE id = ?id; DELETE FROM u end;", source.DeleteCommand);
         }
 
-        [Fact]
-        public void OracleRewriteRules()
+        public static void InOwnDomain(string configurationFile, CrossAppDomainDelegate test)
         {
-            string file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-            string oracleFile = file + ".oracle";
-            System.IO.File.WriteAllText(oracleFile, System.IO.File.ReadAllText(file).Replace("providerName=\"MySql.Data.MySqlClient\"", "providerName=\"System.Data.OracleClient\""));
-            AppDomain domain = AppDomain.CreateDomain("oracle", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = oracleFile });
+            AppDomain domain = AppDomain.CreateDomain("test", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configurationFile });
             try
             {
-                domain.DoCallBack(RewriteForOracle);
-                Assert.Equal("SELECT 'a'||b, c || 'd', 'e' || f, g||'h' x FROM t WHERE i = :i", domain.GetData("select"));
-                Assert.Equal("begin a; b; end;", domain.GetData("statements"));
-                Assert.Equal(":i", domain.GetData("parameter"));
+                domain.SetData("test", test);
+                domain.DoCallBack(RunStoredTest);
+                if (domain.GetData("failure") != null)
+                    throw new Xunit.Sdk.XunitException((string)domain.GetData("failure"));
             }
             finally
             {
@@ -145,12 +142,34 @@ namespace Security.Tests
             }
         }
 
-        static void RewriteForOracle()
+        static void RunStoredTest()
+        {
+            try
+            {
+                ((CrossAppDomainDelegate)AppDomain.CurrentDomain.GetData("test"))();
+            }
+            catch (Exception e)
+            {
+                AppDomain.CurrentDomain.SetData("failure", e.ToString());
+            }
+        }
+
+        // The provider is named in a config file of its own, read through ConfigurationManager in a domain of its own.
+        [Fact]
+        public void OracleRewriteRules()
+        {
+            string file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            string oracleFile = file + ".oracle";
+            System.IO.File.WriteAllText(oracleFile, System.IO.File.ReadAllText(file).Replace("providerName=\"MySql.Data.MySqlClient\"", "providerName=\"System.Data.OracleClient\""));
+            InOwnDomain(oracleFile, OracleCases);
+        }
+
+        static void OracleCases()
         {
             DbCommand cmd = Database.DbCommandCreate(null, "SELECT 'a'+b, c + 'd', 'e' + f, g+'h' AS x FROM t WHERE i = @i");
-            AppDomain.CurrentDomain.SetData("select", cmd.CommandText);
-            AppDomain.CurrentDomain.SetData("statements", Database.DbCommandCreate(null, "a; b;").CommandText);
-            AppDomain.CurrentDomain.SetData("parameter", Database.DbParameterAdd(cmd, "@i", DbType.Int32).ParameterName);
+            Assert.Equal("SELECT 'a'||b, c || 'd', 'e' || f, g||'h' x FROM t WHERE i = :i", cmd.CommandText);
+            Assert.Equal("begin a; b; end;", Database.DbCommandCreate(null, "a; b;").CommandText);
+            Assert.Equal(":i", Database.DbParameterAdd(cmd, "@i", DbType.Int32).ParameterName);
         }
 
         [Fact]

@@ -548,8 +548,9 @@ namespace RenroRex.Utils.Controls
 		public static void Save(string localizacaoOriginal, double altura, double comprimento, string localizacaoDestino)
 		{
 
-			//Remove "/" if exists
-			localizacaoDestino = localizacaoDestino.Replace("/", "");
+			//Remove "/" if exists (Windows); elsewhere "\" becomes "/", as GDI+ opens both paths itself
+			localizacaoDestino = Path.DirectorySeparatorChar == '\\' ? localizacaoDestino.Replace("/", "") : localizacaoDestino.Replace('\\', '/');
+			localizacaoOriginal = localizacaoOriginal.Replace('\\', Path.DirectorySeparatorChar);
 
 			
 

@@ -1,0 +1,6 @@
+CREATE TABLE IF NOT EXISTS example_items (
+    id INT AUTO_INCREMENT PRIMARY KEY,
+    made DATETIME NULL,
+    done INT NOT NULL,
+    attachment VARCHAR(100) NULL
+);
