@@ -146,12 +146,10 @@ namespace Security.Tests
             throw new InvalidOperationException("no date validator");
         }
 
-        // A Page in the test's own domain switches Mono's ConfigurationManager to the web's
-        // configuration, so the DateBox cases run in a domain of their own.
         [Fact]
         public void DateBoxRules()
         {
-            DatabaseTests.InOwnDomain(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, DateBoxCases);
+            Isolation.InOwnDomain(DateBoxCases);
         }
 
         static void DateBoxCases()

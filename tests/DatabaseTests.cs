@@ -126,34 +126,6 @@ namespace Security.Tests
             Assert.Equal("begin DELETE FROM t WHERE id = ?id; DELETE FROM u end;", source.DeleteCommand);
         }
 
-        public static void InOwnDomain(string configurationFile, CrossAppDomainDelegate test)
-        {
-            AppDomain domain = AppDomain.CreateDomain("test", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configurationFile });
-            try
-            {
-                domain.SetData("test", test);
-                domain.DoCallBack(RunStoredTest);
-                if (domain.GetData("failure") != null)
-                    throw new Xunit.Sdk.XunitException((string)domain.GetData("failure"));
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
-        }
-
-        static void RunStoredTest()
-        {
-            try
-            {
-                ((CrossAppDomainDelegate)AppDomain.CurrentDomain.GetData("test"))();
-            }
-            catch (Exception e)
-            {
-                AppDomain.CurrentDomain.SetData("failure", e.ToString());
-            }
-        }
-
         // The provider is named in a config file of its own, read through ConfigurationManager in a domain of its own.
         [Fact]
         public void OracleRewriteRules()
@@ -161,7 +133,7 @@ namespace Security.Tests
             string file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
             string oracleFile = file + ".oracle";
             System.IO.File.WriteAllText(oracleFile, System.IO.File.ReadAllText(file).Replace("providerName=\"MySql.Data.MySqlClient\"", "providerName=\"System.Data.OracleClient\""));
-            InOwnDomain(oracleFile, OracleCases);
+            Isolation.InOwnDomain(OracleCases, oracleFile);
         }
 
         static void OracleCases()

@@ -293,8 +293,8 @@ namespace welvaRa
             // Next open up InprocServer32
             RegistryKey inprocServer32 = k.OpenSubKey("InprocServer32", true);
 
-            // And delete the CodeBase key, again not throwing if missing 
-            k.DeleteSubKey("CodeBase", false);
+            // And delete the CodeBase value, again not throwing if missing 
+            inprocServer32.DeleteValue("CodeBase", false);
 
             // Finally close the main key 
             k.Close();
