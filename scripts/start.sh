@@ -7,7 +7,7 @@ set -e
 cd "$(dirname "$0")/.."
 ROOT=$PWD
 RUN=$ROOT/.run
-PACKAGES="mono-complete mariadb-server nginx mono-fastcgi-server4 libgdiplus openssl curl"
+PACKAGES="mono-complete mariadb-server nginx mono-fastcgi-server4 libgdiplus curl"
 for p in $PACKAGES; do
     dpkg -s $p >/dev/null 2>&1 || MISSING="$MISSING $p"
 done

@@ -7,17 +7,14 @@ trap 'bash scripts/stop.sh' EXIT
 bash scripts/start.sh
 
 # A test certificate made anew for each run, with its key, alone in a CurrentUser My store of the
-# run's own (Mono keeps that store under $XDG_CONFIG_HOME/.mono).
+# run's own (Mono keeps that store under $XDG_CONFIG_HOME/.mono). Mono's makecert makes it: of keys
+# that openssl makes, Mono's store fails to pair about one in ten with its certificate.
 export XDG_CONFIG_HOME=$PWD/.run/config
 CERT=$PWD/.run/cert
 rm -rf $XDG_CONFIG_HOME $CERT
 mkdir -p $CERT
-openssl req -x509 -newkey rsa:2048 -keyout $CERT/key.pem -out $CERT/cert.pem -days 30 -nodes \
-    -subj "/CN=welvaRa Test Signer" 2>/dev/null
-openssl pkcs12 -export -in $CERT/cert.pem -inkey $CERT/key.pem -out $CERT/cert.pfx -passout pass:test \
-    -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
-openssl x509 -in $CERT/cert.pem -outform der -out $CERT/cert.cer
+(cd $CERT && makecert -r -n "CN=welvaRa Test Signer" -p12 cert.pfx test cert.cer >/dev/null)
 certmgr -importKey -c -p test My $CERT/cert.pfx >/dev/null
-certmgr -add -c My $CERT/cert.cer >/dev/null
+certmgr -add -c -p test My $CERT/cert.pfx >/dev/null
 
 dotnet test Security.sln
