@@ -54,7 +54,8 @@ namespace Security.Tests
         static string Item(string page, string filename)
         {
             string row = page.Substring(0, page.IndexOf("/files/docs/" + filename));
-            return Regex.Matches(row, "Default.aspx\\?item=(\\d+)")[Regex.Matches(row, "Default.aspx\\?item=(\\d+)").Count - 1].Groups[1].Value;
+            MatchCollection items = Regex.Matches(row, "Default.aspx\\?item=(\\d+)");
+            return items[items.Count - 1].Groups[1].Value;
         }
 
         [Fact]
