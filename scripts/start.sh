@@ -49,13 +49,6 @@ http {
     server {
         listen 127.0.0.1:8080;
         root $ROOT/example/Web;
-        location /Portal/ {
-            root $ROOT/stubs;
-            include /etc/nginx/fastcgi_params;
-            fastcgi_pass 127.0.0.1:9091;
-            fastcgi_param PATH_INFO "";
-            fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
-        }
         location / {
             index Default.aspx;
             fastcgi_index Default.aspx;
