@@ -38,6 +38,14 @@ namespace Security.Tests
             }
         }
 
+        // A copy of the test config file, with one text replaced, for a test in a domain of its own.
+        static string ConfigWith(string suffix, string oldText, string newText)
+        {
+            string file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+            System.IO.File.WriteAllText(file + suffix, System.IO.File.ReadAllText(file).Replace(oldText, newText));
+            return file + suffix;
+        }
+
         static string LogTail()
         {
             string[] lines = System.IO.File.ReadAllLines(ConfigurationManager.AppSettings["LogFile"]);
@@ -52,7 +60,8 @@ namespace Security.Tests
 
             Assert.Equal(-1, Database.DbSqlExecuteNonQuery("INSERT INTO items (id, name) VALUES (1, 'again')"));
             Assert.Contains("Duplicate entry", LogTail());
-            Assert.Equal(1L, Database.DbSqlExecuteScalar("SELECT COUNT(*) FROM items"));
+            Assert.Equal(0, Database.DbSqlExecuteNonQuery("INSERT INTO items (id) VALUES (6); INSERT INTO items (id) VALUES (7);"));
+            Assert.Equal(3L, Database.DbSqlExecuteScalar("SELECT COUNT(*) FROM items"));
         }
 
         [Fact]
@@ -70,6 +79,7 @@ namespace Security.Tests
 
             Assert.Equal("", Database.DbSqlExecuteScalar("SELECT nothing FROM items"));
             Assert.Contains("nothing", LogTail());
+            Assert.Equal("2", Database.DbSqlExecuteScalar("SELECT CAST(id AS CHAR) AS id FROM items"));
         }
 
         [Fact]
@@ -87,6 +97,21 @@ namespace Security.Tests
             Assert.Equal(ConnectionState.Open, conn.State);
             reader.Close();
             Assert.Equal(ConnectionState.Closed, conn.State);
+        }
+
+        // With one connection in the pool, a connection left open makes the next open time out.
+        [Fact]
+        public void DataReaderErrorsAndOtherBehaviorsGiveTheConnectionBack()
+        {
+            Isolation.InOwnDomain(OneConnectionCases, ConfigWith(".one", "SslMode=None", "SslMode=None;Max Pool Size=1;Connect Timeout=2"));
+        }
+
+        static void OneConnectionCases()
+        {
+            Assert.Null(Database.DbSqlDataReaderOpen("SELECT nothing FROM items"));
+            Assert.Null(Database.DbSqlDataReaderOpen("SELECT nothing FROM items", CommandBehavior.Default));
+            Database.DbSqlDataReaderOpen("SELECT 1", CommandBehavior.SingleRow).Close();
+            Assert.Equal("1", Database.DbSqlExecuteScalar("SELECT 1").ToString());
         }
 
         [Fact]
@@ -112,28 +137,25 @@ namespace Security.Tests
         {
             DbCommand cmd = Database.DbCommandCreate(null, "SELECT a AS x, b as y, c As z, d aS w FROM t WHERE e = @e");
             Assert.Equal("SELECT a x, b y, c z, d w FROM t WHERE e = ?e", cmd.CommandText);
-            Assert.Equal("begin a; b; end;", Database.DbCommandCreate(null, "a; b;").CommandText);
+            Assert.Equal("begin not atomic a; b; end;", Database.DbCommandCreate(null, "a; b;").CommandText);
 
             SqlDataSource source = new SqlDataSource();
-            source.SelectCommand = "SELECT IsNull(a, 0) AS x FROM t WHERE id = @id";
+            source.SelectCommand = "SELECT IsNull(a, 0) AS x, CAST(b AS CHAR) as y FROM t WHERE id = @id";
             source.InsertCommand = "INSERT INTO t VALUES (@id)";
             source.UpdateCommand = "UPDATE t SET a = isnull(@a, 0) WHERE id = @id";
             source.DeleteCommand = "DELETE FROM t WHERE id = @id; DELETE FROM u";
             Database.DbSqlDataSource(source);
-            Assert.Equal("SELECT NVL(a, 0) x FROM t WHERE id = ?id", source.SelectCommand);
+            Assert.Equal("SELECT IFNULL(a, 0) x, CAST(b AS CHAR) y FROM t WHERE id = ?id", source.SelectCommand);
             Assert.Equal("INSERT INTO t VALUES (?id)", source.InsertCommand);
-            Assert.Equal("UPDATE t SET a = NVL(?a, 0) WHERE id = ?id", source.UpdateCommand);
-            Assert.Equal("begin DELETE FROM t WHERE id = ?id; DELETE FROM u end;", source.DeleteCommand);
+            Assert.Equal("UPDATE t SET a = IFNULL(?a, 0) WHERE id = ?id", source.UpdateCommand);
+            Assert.Equal("begin not atomic DELETE FROM t WHERE id = ?id; DELETE FROM u end;", source.DeleteCommand);
         }
 
         // The provider is named in a config file of its own, read through ConfigurationManager in a domain of its own.
         [Fact]
         public void OracleRewriteRules()
         {
-            string file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
-            string oracleFile = file + ".oracle";
-            System.IO.File.WriteAllText(oracleFile, System.IO.File.ReadAllText(file).Replace("providerName=\"MySql.Data.MySqlClient\"", "providerName=\"System.Data.OracleClient\""));
-            Isolation.InOwnDomain(OracleCases, oracleFile);
+            Isolation.InOwnDomain(OracleCases, ConfigWith(".oracle", "providerName=\"MySql.Data.MySqlClient\"", "providerName=\"System.Data.OracleClient\""));
         }
 
         static void OracleCases()
@@ -141,6 +163,7 @@ namespace Security.Tests
             DbCommand cmd = Database.DbCommandCreate(null, "SELECT 'a'+b, c + 'd', 'e' + f, g+'h' AS x FROM t WHERE i = @i");
             Assert.Equal("SELECT 'a'||b, c || 'd', 'e' || f, g||'h' x FROM t WHERE i = :i", cmd.CommandText);
             Assert.Equal("begin a; b; end;", Database.DbCommandCreate(null, "a; b;").CommandText);
+            Assert.Equal("SELECT CAST(SUM(a) AS NUMBER) x FROM t", Database.DbCommandCreate(null, "SELECT CAST(SUM(a) AS NUMBER) AS x FROM t").CommandText);
             Assert.Equal(":i", Database.DbParameterAdd(cmd, "@i", DbType.Int32).ParameterName);
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Configuration;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -14,6 +15,9 @@ namespace RenroRex.Utils
     /// </summary>
     public class Database
     {
+        // Matches where an AS is not the one inside CAST( ... ), which names the target type and stays.
+        private const string OutsideCast = @"(?<!(?i:CAST)\s*\((?:[^()]|\([^()]*\))*)";
+
         public Database()
         {
 
@@ -75,7 +79,7 @@ namespace RenroRex.Utils
         /// <summary>
         /// Query text is written in SQL Server style and rewritten by plain text replacement, so
         /// string literals are changed too. For Oracle, '@' becomes ':' and '+' next to a quote
-        /// becomes '||'. The AS aliases are dropped in the four spellings listed.
+        /// becomes '||'. The AS aliases are dropped in the four spellings listed; the AS inside CAST stays.
         /// </summary>
         public static DbCommand DbCommandCreate(DbConnection conn, string sql)
         {
@@ -94,10 +98,10 @@ namespace RenroRex.Utils
                 sql = sql.Replace("'+", "'||");
                 sql = sql.Replace("' +", "' ||");
                 sql = sql.Replace("+ '", "|| '");
-                sql = sql.Replace(" AS ", " ");
-                sql = sql.Replace(" as ", " ");
-                sql = sql.Replace(" As ", " ");
-                sql = sql.Replace(" aS ", " ");
+                sql = Regex.Replace(sql, OutsideCast + " AS ", " ");
+                sql = Regex.Replace(sql, OutsideCast + " as ", " ");
+                sql = Regex.Replace(sql, OutsideCast + " As ", " ");
+                sql = Regex.Replace(sql, OutsideCast + " aS ", " ");
 
                 // Text containing ';' is treated as several statements and wrapped as "begin ...
                 // end;". So "a; b;" becomes "begin a; b; end;".
@@ -110,14 +114,14 @@ namespace RenroRex.Utils
             if (cfg.ProviderName == "MySql.Data.MySqlClient")
             {
                 sql = sql.Replace('@', '?');
-                sql = sql.Replace(" AS ", " ");
-                sql = sql.Replace(" as ", " ");
-                sql = sql.Replace(" As ", " ");
-                sql = sql.Replace(" aS ", " ");
+                sql = Regex.Replace(sql, OutsideCast + " AS ", " ");
+                sql = Regex.Replace(sql, OutsideCast + " as ", " ");
+                sql = Regex.Replace(sql, OutsideCast + " As ", " ");
+                sql = Regex.Replace(sql, OutsideCast + " aS ", " ");
 
                 if( sql.IndexOf(';') > -1 )
                 {
-                    sql = "begin " + sql + " end;";
+                    sql = "begin not atomic " + sql + " end;";
                 }
             }
 
@@ -183,8 +187,8 @@ namespace RenroRex.Utils
 
         /// <summary>
         /// Rewrites all four commands of the data source in place, with the same rules as
-        /// DbCommandCreate plus ISNULL to NVL. AS and ISNULL here are matched through
-        /// Data.ReplaceCI.
+        /// DbCommandCreate plus ISNULL to NVL (IFNULL for MySQL). AS here is matched in any case,
+        /// and ISNULL through Data.ReplaceCI.
         /// </summary>
         public static void DbSqlDataSource(SqlDataSource sql)
         {
@@ -214,10 +218,10 @@ namespace RenroRex.Utils
                 sql.InsertCommand = sql.InsertCommand.Replace("' +", "' ||");
                 sql.UpdateCommand = sql.UpdateCommand.Replace("' +", "' ||");
                 sql.DeleteCommand = sql.DeleteCommand.Replace("' +", "' ||");
-                sql.SelectCommand = Data.ReplaceCI(sql.SelectCommand,  " AS ", " ");
-                sql.InsertCommand = Data.ReplaceCI(sql.InsertCommand,  " AS ", " ");
-                sql.UpdateCommand = Data.ReplaceCI(sql.UpdateCommand,  " AS ", " ");
-                sql.DeleteCommand = Data.ReplaceCI(sql.DeleteCommand,  " AS ", " ");
+                sql.SelectCommand = Regex.Replace(sql.SelectCommand, OutsideCast + " AS ", " ", RegexOptions.IgnoreCase);
+                sql.InsertCommand = Regex.Replace(sql.InsertCommand, OutsideCast + " AS ", " ", RegexOptions.IgnoreCase);
+                sql.UpdateCommand = Regex.Replace(sql.UpdateCommand, OutsideCast + " AS ", " ", RegexOptions.IgnoreCase);
+                sql.DeleteCommand = Regex.Replace(sql.DeleteCommand, OutsideCast + " AS ", " ", RegexOptions.IgnoreCase);
                 sql.SelectCommand = Data.ReplaceCI(sql.SelectCommand, "ISNULL", "NVL");
                 sql.UpdateCommand = Data.ReplaceCI(sql.UpdateCommand, "ISNULL", "NVL");
                 sql.DeleteCommand = Data.ReplaceCI(sql.DeleteCommand, "ISNULL", "NVL");
@@ -239,23 +243,23 @@ namespace RenroRex.Utils
                 sql.UpdateCommand = sql.UpdateCommand.Replace('@', '?');
                 sql.DeleteCommand = sql.DeleteCommand.Replace('@', '?');
                 sql.SelectCommand = sql.SelectCommand.Replace('@', '?');
-                sql.SelectCommand = Data.ReplaceCI(sql.SelectCommand, " AS ", " ");
-                sql.InsertCommand = Data.ReplaceCI(sql.InsertCommand, " AS ", " ");
-                sql.UpdateCommand = Data.ReplaceCI(sql.UpdateCommand, " AS ", " ");
-                sql.DeleteCommand = Data.ReplaceCI(sql.DeleteCommand, " AS ", " ");
-                sql.SelectCommand = Data.ReplaceCI(sql.SelectCommand, "ISNULL", "NVL");
-                sql.UpdateCommand = Data.ReplaceCI(sql.UpdateCommand, "ISNULL", "NVL");
-                sql.DeleteCommand = Data.ReplaceCI(sql.DeleteCommand, "ISNULL", "NVL");
-                sql.InsertCommand = Data.ReplaceCI(sql.InsertCommand, "ISNULL", "NVL");
+                sql.SelectCommand = Regex.Replace(sql.SelectCommand, OutsideCast + " AS ", " ", RegexOptions.IgnoreCase);
+                sql.InsertCommand = Regex.Replace(sql.InsertCommand, OutsideCast + " AS ", " ", RegexOptions.IgnoreCase);
+                sql.UpdateCommand = Regex.Replace(sql.UpdateCommand, OutsideCast + " AS ", " ", RegexOptions.IgnoreCase);
+                sql.DeleteCommand = Regex.Replace(sql.DeleteCommand, OutsideCast + " AS ", " ", RegexOptions.IgnoreCase);
+                sql.SelectCommand = Data.ReplaceCI(sql.SelectCommand, "ISNULL", "IFNULL");
+                sql.UpdateCommand = Data.ReplaceCI(sql.UpdateCommand, "ISNULL", "IFNULL");
+                sql.DeleteCommand = Data.ReplaceCI(sql.DeleteCommand, "ISNULL", "IFNULL");
+                sql.InsertCommand = Data.ReplaceCI(sql.InsertCommand, "ISNULL", "IFNULL");
 
                 if (sql.SelectCommand.IndexOf(';') > -1)
-                    sql.SelectCommand = "begin " + sql.SelectCommand + " end;";
+                    sql.SelectCommand = "begin not atomic " + sql.SelectCommand + " end;";
                 if (sql.UpdateCommand.IndexOf(';') > -1)
-                    sql.UpdateCommand = "begin " + sql.UpdateCommand + " end;";
+                    sql.UpdateCommand = "begin not atomic " + sql.UpdateCommand + " end;";
                 if (sql.DeleteCommand.IndexOf(';') > -1)
-                    sql.DeleteCommand = "begin " + sql.DeleteCommand + " end;";
+                    sql.DeleteCommand = "begin not atomic " + sql.DeleteCommand + " end;";
                 if (sql.InsertCommand.IndexOf(';') > -1)
-                    sql.InsertCommand = "begin " + sql.InsertCommand + " end;";
+                    sql.InsertCommand = "begin not atomic " + sql.InsertCommand + " end;";
             }
         }
 
@@ -349,7 +353,7 @@ namespace RenroRex.Utils
 
         /// <summary>
         /// CloseConnection ties the connection's life to the reader, so the caller must close the
-        /// reader. A database error returns null.
+        /// reader. A database error closes the connection and returns null.
         /// </summary>
         public static DbDataReader DbSqlDataReaderOpen(string sql)
         {
@@ -365,14 +369,15 @@ namespace RenroRex.Utils
             catch (DbException ex)
             {
                 Event.LogException(ex);
+                conn.Close();
 
                 return null;
             }
         }
 
         /// <summary>
-        /// With a behavior that lacks CloseConnection, closing the reader does not close the
-        /// connection opened here.
+        /// CloseConnection is added to the given behavior, so closing the reader closes the
+        /// connection opened here. A database error closes the connection and returns null.
         /// </summary>
         public static DbDataReader DbSqlDataReaderOpen(string sql, CommandBehavior behavior)
         {
@@ -383,11 +388,12 @@ namespace RenroRex.Utils
                 DbDataAdapter adapter = Database.DbDataAdapterCreate();
                 DbCommand cmd = Database.DbCommandCreate(conn, sql);
 
-                return cmd.ExecuteReader(behavior);
+                return cmd.ExecuteReader(behavior | CommandBehavior.CloseConnection);
             }
             catch (DbException ex)
             {
                 Event.LogException(ex);
+                conn.Close();
 
                 return null;
             }
