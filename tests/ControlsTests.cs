@@ -116,6 +116,20 @@ namespace Security.Tests
             }
         }
 
+        [Fact]
+        public void APostedValueIsWrittenAsTextAndAFileTheServerWouldRunIsNotStored()
+        {
+            string filename;
+            string item = Item(SaveNew(out filename), filename);
+            string page = Site.Post("Default.aspx?item=" + item, Site.Get("Default.aspx?item=" + item), Form("attachment", "a\" title=\"b"), "attachment$upload", "", new byte[0]);
+            Assert.Contains("name=\"attachment\" value=\"a&quot; title=&quot;b\"", page);
+            Assert.DoesNotContain("title=\"b", page);
+
+            page = Site.Post("Default.aspx", Site.Get("Default.aspx"), Form("made$year", "2024", "made$month", "3", "made$day", "5", "save", "Guardar"),
+                "attachment$upload", "page.aspx", new byte[] { 60, 37, 37, 62 });
+            Assert.Equal("Guardado: 2024-3-5 00:00:00 | 0 | ", Status(page));
+        }
+
         static DateBox DateBox()
         {
             DateBox box = new DateBox { ID = "made", Time = true, Mandatory = true };

@@ -22,6 +22,9 @@ namespace RenroRex.Utils.Controls
 
 		private string virtualDir = ConfigurationManager.AppSettings["VirtualDir"] + "";
 
+		// Extensions that the web server runs as code when a file in the files folder is requested.
+		private static readonly string[] serverExtensions = { ".aspx", ".asmx", ".ashx", ".svc", ".rem", ".soap", ".cshtml", ".vbhtml", ".asp", ".shtml", ".php" };
+
 		/// <summary>
 		/// Dir onde estao os ficheiros.
 		/// </summary>
@@ -314,7 +317,7 @@ namespace RenroRex.Utils.Controls
 				Controls.Add(upload);
 				Controls.Add(new LiteralControl("</td><td valign=\"middle\">"));
 				//Hidden Field
-				Controls.Add(new LiteralControl("<input type=\"hidden\" id=\"" + ID + "\" name=\"" + ID + "\" value=\"" + SelectedValue +"\">"));
+				Controls.Add(new LiteralControl("<input type=\"hidden\" id=\"" + ID + "\" name=\"" + ID + "\" value=\"" + HttpUtility.HtmlAttributeEncode(SelectedValue) +"\">"));
 
 				if (SelectedValue != "")
 					Controls.Add(new LiteralControl("&nbsp;<a href=\"javascript:RenroRexDocumentClean('" + ID + "')\"><img src=\"" + virtualDir + "images/backoffice/del.gif\" alt=\"Limpar Documento\" border=\"0\"></a>"));
@@ -372,7 +375,7 @@ namespace RenroRex.Utils.Controls
 
 			string file = "";
 
-			file = DownloadDirectory + SelectedValue;
+			file = DownloadDirectory + HttpUtility.HtmlAttributeEncode(SelectedValue);
 
 			if (Preview) //preview is allowed
 			{
@@ -441,6 +444,9 @@ namespace RenroRex.Utils.Controls
 				{
 					if (upload.PostedFile.ContentLength > 0)
 					{
+						if (Array.IndexOf(serverExtensions, Path.GetExtension(upload.PostedFile.FileName).ToLower()) > -1)
+							throw new InvalidOperationException("Ficheiro recusado, o servidor executa a extensão: " + upload.PostedFile.FileName);
+
 						ViewState[ID + "_filesize"] = upload.PostedFile.ContentLength;
 
 						if (!System.IO.Directory.Exists(RootDirectory + "\\files"))						
@@ -473,7 +479,7 @@ namespace RenroRex.Utils.Controls
 						string extension = Path.GetExtension(upload.PostedFile.FileName);
 						string filename  = FileBox.geraNomeFicheiro(extension);
 						
-						while (System.IO.File.Exists(filename)) 
+						while (System.IO.File.Exists(FileDirectory + filename)) 
 							filename = FileBox.geraNomeFicheiro(extension);
 						
 
@@ -485,7 +491,7 @@ namespace RenroRex.Utils.Controls
 						SelectedValue = filename;
 
 						//create thumbnail for images
-						switch (extension)
+						switch (extension.ToLower())
 						{
 							case ".jpg":
 							case ".gif":
@@ -508,7 +514,7 @@ namespace RenroRex.Utils.Controls
 			catch(Exception ex)
 			{
 				Event.LogException(ex);
-				return "";
+				return SelectedValue;
 				
 			}
 
@@ -593,6 +599,7 @@ namespace RenroRex.Utils.Controls
 
 				//gravar a imagem
 				imagemPeq.Save(localizacaoDestino, System.Drawing.Imaging.ImageFormat.Jpeg);
+				imagemPeq.Dispose();
 
 			} //using
 		}
