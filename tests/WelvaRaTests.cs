@@ -90,6 +90,7 @@ namespace Security.Tests
 
             Assert.StartsWith("Ocorreu um erro ao enviar o ficheiro: retorno do servidor:erro", new Register().assinarGerados(ficheiro, "", dirRaiz, "1", "true", "0"));
             Assert.Equal(Failed, new Register().assinarGerados(ficheiro, "", dirRaiz, "1", "false", "0"));
+            Assert.Equal(Failed, new Register().assinarGerados(ficheiro, "", Site.Root + "nothing/", "1", "false", "0"));
         }
 
         [Fact]
@@ -119,7 +120,7 @@ namespace Security.Tests
                 Assert.NotNull(Registry.ClassesRoot.OpenSubKey(clsid + @"\Control"));
                 Assert.Equal(typeof(Register).Assembly.CodeBase, Registry.ClassesRoot.OpenSubKey(clsid + @"\InprocServer32").GetValue("CodeBase"));
                 Assert.Equal("welvaRa.Register", Registry.ClassesRoot.OpenSubKey("welvaRa.Register").GetValue(""));
-                Assert.Equal(clsid, Registry.ClassesRoot.OpenSubKey(@"welvaRa.Register\CLSID").GetValue(""));
+                Assert.Equal(typeof(Register).GUID.ToString("B").ToUpper(), Registry.ClassesRoot.OpenSubKey(@"welvaRa.Register\CLSID").GetValue(""));
 
                 Register.UnregisterClass(@"HKEY_CLASSES_ROOT\" + clsid);
 

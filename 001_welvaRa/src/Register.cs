@@ -115,6 +115,8 @@ namespace welvaRa
                     catch (WebException err)
                     {
                         logErrors = logErrors + "deu erro Aki:" + err.Message;
+                        if (!doLog)
+                            throw;
                     }
                     finally
                     {
@@ -205,7 +207,7 @@ namespace welvaRa
                     else
                         return ("Ocorreu um erro ao assinar o documento, por favor reinicie o browser.");
                 }
-                string[] qq = ret1.Split("===".ToCharArray());
+                string[] qq = ret1.Split(new string[] { "===" }, StringSplitOptions.None);
                 return ("Ficheiro assinado com sucesso#" + qq[qq.Length - 1]);
             }
             catch (Exception e1)
@@ -271,7 +273,7 @@ namespace welvaRa
             RegistryKey bottomKey = Registry.ClassesRoot.CreateSubKey("welvaRa.Register");
             bottomKey.SetValue("", "welvaRa.Register");
             RegistryKey clsidKey = bottomKey.CreateSubKey("CLSID");
-            clsidKey.SetValue("", sb.ToString());
+            clsidKey.SetValue("", sb.ToString().Replace(@"CLSID\", ""));
             clsidKey.Close();
             bottomKey.Close();
 
@@ -295,6 +297,7 @@ namespace welvaRa
 
             // And delete the CodeBase value, again not throwing if missing 
             inprocServer32.DeleteValue("CodeBase", false);
+            inprocServer32.Close();
 
             // Finally close the main key 
             k.Close();

@@ -32,10 +32,12 @@ namespace RenroRex.Utils
         {
             try
             {
-                TextWriter logWriter = new StreamWriter(filename, append);
-                logWriter.WriteLine(content);
-                logWriter.Flush();
-                logWriter.Close();
+                using (TextWriter logWriter = new StreamWriter(filename, append))
+                {
+                    logWriter.WriteLine(content);
+                    logWriter.Flush();
+                    logWriter.Close();
+                }
             }
             catch
             {
