@@ -61,15 +61,14 @@ namespace welvaRa
 
                    string logErrors = "Funcao GetFile; ";
                     string receiveString = "";
-                    HttpWebResponse httpResponce = null;
+                    HttpWebResponse httpResponse = null;
                     try
                     {
                         HttpWebRequest httpReq = (HttpWebRequest)WebRequest.Create(this.m_url);
 
-                        httpReq.Proxy=(IWebProxy) MyHttpResource.QueryIEProxySettings(m_url.ToLower().Replace("https", "http"));
+                        httpReq.Proxy=MyHttpResource.QueryIEProxySettings(m_url.ToLower().Replace("https", "http"));
 
                         logErrors += " credenciais OK;";
-                        MyCerts mc = new MyCerts();
                         httpReq.Method = "POST";
                         httpReq.AllowWriteStreamBuffering = true;
 
@@ -89,27 +88,27 @@ namespace welvaRa
                         }
 
 
-                        byte[] toRetorn;
+                        byte[] signedPdf;
 
 
 
-                        recebeCertificadoActiveX.SignHashed(ficheiro, out toRetorn,UpAssinatura);
+                        recebeCertificadoActiveX.SignHashed(ficheiro, out signedPdf,UpAssinatura);
 
-                        PostData.Write(toRetorn, 0, toRetorn.Length);
+                        PostData.Write(signedPdf, 0, signedPdf.Length);
                         PostData.Close();
 
                         logErrors += " tudo bem, vai invocar OK;";
 
-                        httpResponce = (HttpWebResponse)httpReq.GetResponse();
-                        Stream respStream = httpResponce.GetResponseStream();
-                        StreamReader reader2 = new StreamReader(respStream, Encoding.UTF8);
+                        httpResponse = (HttpWebResponse)httpReq.GetResponse();
+                        Stream respStream = httpResponse.GetResponseStream();
+                        StreamReader reader = new StreamReader(respStream, Encoding.UTF8);
                         try
                         {
-                            receiveString = reader2.ReadToEnd();
+                            receiveString = reader.ReadToEnd();
                         }
                         finally
                         {
-                            reader2.Close();
+                            reader.Close();
                         }
                     }
                     catch (WebException err)
@@ -120,9 +119,9 @@ namespace welvaRa
                     }
                     finally
                     {
-                        if (httpResponce != null)
+                        if (httpResponse != null)
                         {
-                            httpResponce.Close();
+                            httpResponse.Close();
                         }
                     }
                     if (doLog)
@@ -167,9 +166,9 @@ namespace welvaRa
             IntPtr store = CertOpenStore(MyCerts.CERT_STORE_PROV_SYSTEM, 0, 0,
                                           MyCerts.CERT_SYSTEM_STORE_CURRENT_USER,
                                           "MY");
-            IntPtr pc = CertEnumCertificatesInStore(store, (IntPtr) 0);
+            IntPtr pc = CertEnumCertificatesInStore(store, IntPtr.Zero);
             int i = 0;
-            while (pc != (IntPtr)0)
+            while (pc != IntPtr.Zero)
             {
                 m_certs.Insert(i++, new System.Security.Cryptography.X509Certificates.X509Certificate(pc));
                 pc = CertEnumCertificatesInStore(store, pc);
@@ -198,21 +197,21 @@ namespace welvaRa
                 string s = "{0}Portal/DMZ/Ficheiros/recebeCertificado.aspx?nomeFx=FicheiroAssinado_{1}.pdf&enc={2}&info={3}";
 
                 MyHttpResource mhr = new MyHttpResource(String.Format(s, dirRaiz, respostaID, RenroRex.Utils.Cryptography.Encrypt("ENCRYPTION_KEY_PLACEHOLDER", String.Format("FicheiroAssinado_{0}.pdf", respostaID)),System.Web.HttpUtility.UrlEncode(RenroRex.Utils.Cryptography.Encrypt("ENCRYPTION_KEY_PLACEHOLDER", respostaID))));
-                string ret1 = mhr.GetFile(ficheiro, (bool)log, int.Parse(UpAssinatura));
+                string reply = mhr.GetFile(ficheiro, log, int.Parse(UpAssinatura));
 
-                if (ret1.ToLower().Contains("erro"))
+                if (reply.ToLower().Contains("erro"))
                 {
                     if (log)
-                        return ("Ocorreu um erro ao enviar o ficheiro: retorno do servidor:" + ret1);
+                        return ("Ocorreu um erro ao enviar o ficheiro: retorno do servidor:" + reply);
                     else
                         return ("Ocorreu um erro ao assinar o documento, por favor reinicie o browser.");
                 }
-                string[] qq = ret1.Split(new string[] { "===" }, StringSplitOptions.None);
-                return ("Ficheiro assinado com sucesso#" + qq[qq.Length - 1]);
+                string[] parts = reply.Split(new string[] { "===" }, StringSplitOptions.None);
+                return ("Ficheiro assinado com sucesso#" + parts[parts.Length - 1]);
             }
             catch (Exception e1)
             {
-                if ((bool)(logErrors.ToLower() == "true"))
+                if (logErrors.ToLower() == "true")
                     return ("Ocorreu uma excepção: " + e1.Message + " \n StackTrace: " + e1.StackTrace);
                 else return ("Ocorreu um erro ao assinar o documento, por favor reinicie o browser.");
             }
@@ -270,12 +269,12 @@ namespace welvaRa
             // Finally close the main key
             k.Close();
             //Agora os novos
-            RegistryKey bottomKey = Registry.ClassesRoot.CreateSubKey("welvaRa.Register");
-            bottomKey.SetValue("", "welvaRa.Register");
-            RegistryKey clsidKey = bottomKey.CreateSubKey("CLSID");
+            RegistryKey progIdKey = Registry.ClassesRoot.CreateSubKey("welvaRa.Register");
+            progIdKey.SetValue("", "welvaRa.Register");
+            RegistryKey clsidKey = progIdKey.CreateSubKey("CLSID");
             clsidKey.SetValue("", sb.ToString().Replace(@"CLSID\", ""));
             clsidKey.Close();
-            bottomKey.Close();
+            progIdKey.Close();
 
 
         }

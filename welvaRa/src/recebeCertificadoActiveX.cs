@@ -44,42 +44,40 @@ namespace welvaRa
    
         PdfSignatureAppearance sap = st.SignatureAppearance;
 
-        int z = UpAssinatura;
-
-        sap.SetVisibleSignature(new iTextSharp.text.Rectangle(550, z, 750, z+100), 1, null);
+        sap.SetVisibleSignature(new iTextSharp.text.Rectangle(550, UpAssinatura, 750, UpAssinatura+100), 1, null);
 
         sap.SignDate = DateTime.Now;
         sap.SetCrypto(null, chain, null, null);
         sap.Acro6Layers = true;
         sap.Render = iTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.NameAndDescription;
 
-        PdfSignature isg = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
+        PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
 
-        isg.Date = new PdfDate(sap.SignDate);
-        isg.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
+        dic.Date = new PdfDate(sap.SignDate);
+        dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
         if (sap.Reason != null)
-            isg.Reason = sap.Reason;
+            dic.Reason = sap.Reason;
         if (sap.Location != null)
-            isg.Location = sap.Location;
-        sap.CryptoDictionary = isg;
+            dic.Location = sap.Location;
+        sap.CryptoDictionary = dic;
         int csize = 4000;
         System.util.NullValueDictionary<PdfName, int> th = new System.util.NullValueDictionary<PdfName, int>();
 
         th[PdfName.Contents] = csize * 2 + 2;
         sap.PreClose(th);
 
-        SHA1CryptoServiceProvider s = new SHA1CryptoServiceProvider();
+        SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
         System.IO.Stream str = sap.RangeStream;
         int read = 0;
         byte[] buff = new byte[8192];
-        while ((read = str.Read(buff, 0, 8192)) > 0)
+        while ((read = str.Read(buff, 0, buff.Length)) > 0)
         {
-            s.TransformBlock(buff, 0, read, buff, 0);
+            sha1.TransformBlock(buff, 0, read, buff, 0);
 
         }
-        s.TransformFinalBlock(buff, 0, 0);
+        sha1.TransformFinalBlock(buff, 0, 0);
 
-        byte[] pk = SignMsg(s.Hash, cert, false);
+        byte[] pk = SignMsg(sha1.Hash, cert, false);
 
         byte[] outc = new byte[csize];
 
@@ -100,16 +98,16 @@ namespace welvaRa
                 store = new X509Store(System.Security.Cryptography.X509Certificates.StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
                 X509Certificate2Collection col = store.Certificates;
-                X509Certificate2 mm = null;
-                X509Certificate2Collection sceneCollection = X509Certificate2UI.SelectFromCollection(col, "Certificates", "Select one to sign", X509SelectionFlag.SingleSelection);
-                if (sceneCollection.Count > 0)
+                X509Certificate2 chosen = null;
+                X509Certificate2Collection selected = X509Certificate2UI.SelectFromCollection(col, "Certificates", "Select one to sign", X509SelectionFlag.SingleSelection);
+                if (selected.Count > 0)
                 {
-                    X509Certificate2Enumerator enum1 = sceneCollection.GetEnumerator();
-                    enum1.MoveNext();
-                    mm = enum1.Current;
+                    X509Certificate2Enumerator enumerator = selected.GetEnumerator();
+                    enumerator.MoveNext();
+                    chosen = enumerator.Current;
                 }
                 store.Close();
-                return (mm);
+                return (chosen);
         }
         public static byte[] SignMsg(byte[] msg, X509Certificate2 signerCert, bool detached)
         {
@@ -153,7 +151,7 @@ namespace welvaRa
             System.IO.MemoryStream mss = new System.IO.MemoryStream();
             int read = 0;
             byte[] buff = new byte[8192];
-            while ((read = s.Read(buff, 0, 8192)) > 0)
+            while ((read = s.Read(buff, 0, buff.Length)) > 0)
             {
                 mss.Write(buff, 0, read);
             }
