@@ -361,7 +361,6 @@ namespace RenroRex.Utils
 
             try
             {
-                DbDataAdapter adapter = Database.DbDataAdapterCreate();
                 DbCommand cmd = Database.DbCommandCreate(conn, sql);
 
                 return cmd.ExecuteReader(CommandBehavior.CloseConnection);
@@ -385,7 +384,6 @@ namespace RenroRex.Utils
 
             try
             {
-                DbDataAdapter adapter = Database.DbDataAdapterCreate();
                 DbCommand cmd = Database.DbCommandCreate(conn, sql);
 
                 return cmd.ExecuteReader(behavior | CommandBehavior.CloseConnection);

@@ -69,18 +69,18 @@ namespace RenroRex.Utils.Controls
                             // returns "".
                             if (Time)
                             {
-                                date = new DateTime(int.Parse(year.Text.ToString()),
-                                    int.Parse(month.Text.ToString()),
-                                    int.Parse(day.Text.ToString()),
-                                    hours.Text.Length > 0 ? int.Parse(hours.Text.ToString()) : 0,
-                                    minutes.Text.Length > 0 ? int.Parse(minutes.Text.ToString()) : 0,
+                                date = new DateTime(int.Parse(year.Text),
+                                    int.Parse(month.Text),
+                                    int.Parse(day.Text),
+                                    hours.Text.Length > 0 ? int.Parse(hours.Text) : 0,
+                                    minutes.Text.Length > 0 ? int.Parse(minutes.Text) : 0,
                                     0);
                             }
                             else
                             {
-                                date = new DateTime(int.Parse(year.Text.ToString()),
-                                    int.Parse(month.Text.ToString()),
-                                    int.Parse(day.Text.ToString()),
+                                date = new DateTime(int.Parse(year.Text),
+                                    int.Parse(month.Text),
+                                    int.Parse(day.Text),
                                     0,0,0);
                             }
                             

@@ -226,8 +226,8 @@ namespace RenroRex.Utils.Controls
 			{
 				if (Context.Request.Params[ID.ToString ()] != null && !Saved)
 				{
-					ViewState[ID] = Context.Request.Params[ID.ToString ()].ToString ();
-					return Context.Request.Params[ID.ToString ()].ToString ();
+					ViewState[ID] = Context.Request.Params[ID.ToString ()];
+					return Context.Request.Params[ID.ToString ()];
 				}
 				else
 				{
